@@ -118,16 +118,16 @@ internal static class Sfx
             new Keyframe(0f, 1f), new Keyframe(3f / range, 1f), new Keyframe(0.5f, 0.33f), new Keyframe(1f, 0f)));
     }
 
-    /// <summary>A spatial source on a host, using the game's sound mixer group.</summary>
-    internal static AudioSource Source(GameObject host, float range, bool loop = false)
+    /// <summary>A source on a host, spatial unless told otherwise, using the game's sound mixer group.</summary>
+    internal static AudioSource Source(GameObject host, float range, bool looped = false, bool spatial = true)
     {
         AudioSource source = host.AddComponent<AudioSource>();
-        source.spatialBlend = 1f;
+        source.spatialBlend = spatial ? 1f : 0f;
         source.rolloffMode = AudioRolloffMode.Linear;
         source.minDistance = 4f;
         source.maxDistance = range;
         source.playOnAwake = false;
-        source.loop = loop;
+        source.loop = looped;
         source.dopplerLevel = 0f;
         if (AudioManager.instance) // the Dalek is heard through the same path as everything else
         {

@@ -1,0 +1,89 @@
+// Stand-in for the rest of Unity that the plug-in names (Unity is not available here): parent
+// constraints, navigation and the keyboard.
+namespace UnityEngine.Animations
+{
+    public sealed class ParentConstraint : Behaviour
+    {
+        public bool constraintActive = true;
+    }
+}
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position;
+        public bool hit;
+    }
+
+    public struct NavMeshQueryFilter
+    {
+        public int agentTypeID, areaMask;
+    }
+
+    public struct NavMeshBuildSettings
+    {
+        public int agentTypeID;
+    }
+
+    public sealed class NavMeshPath
+    {
+        public Vector3[] corners = [];
+        public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
+    }
+
+    public sealed class NavMeshAgent : Behaviour
+    {
+        public int agentTypeID;
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+        public static int GetSettingsCount() => 1;
+        public static NavMeshBuildSettings GetSettingsByIndex(int index) => new();
+
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
+        {
+            hit = default;
+            return false;
+        }
+
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) => false;
+    }
+}
+
+namespace UnityEngine.InputSystem
+{
+    using System.Collections.Generic;
+
+    public enum Key
+    {
+        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket, Minus, Equals,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
+        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu, Escape,
+        LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete, CapsLock, NumLock, PrintScreen, ScrollLock, Pause,
+        NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus, NumpadPeriod, NumpadEquals,
+        Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+    }
+
+    public sealed class KeyControl
+    {
+        internal int pressedFrame = -1;
+        public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
+    }
+
+    public sealed class Keyboard
+    {
+        readonly Dictionary<Key, KeyControl> keys = [];
+        public static Keyboard current { get; } = new();
+        public KeyControl this[Key key] => keys.TryGetValue(key, out KeyControl k) ? k : keys[key] = new KeyControl();
+
+        /// <summary>For a host: the key goes down in the next frame that Engine.Step runs.</summary>
+        public void Press(Key key) => this[key].pressedFrame = Time.frameCount + 1;
+    }
+}
