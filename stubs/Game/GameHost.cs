@@ -4,7 +4,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.Audio;
 
-public static class GameHost
+public static partial class GameHost
 {
     /// <summary>A fresh game: the engine reset, the game's directors made, and the enemy prefabs in the resources.</summary>
     public static void Boot()
@@ -21,31 +21,6 @@ public static class GameHost
         prefabs.SetActive(false);
         Resources.Add("Enemies/Enemy - Floater", Enemy("Enemy - Floater", prefabs.transform, "Mentalist", EnemyType.Light, 20f, 2f).gameObject);
         Resources.Add("Enemies/Enemy - Robe", Enemy("Enemy - Robe", prefabs.transform, "Robe", EnemyType.Heavy, 60f, 4f).gameObject);
-    }
-
-    /// <summary>A player standing at a spot; the local one becomes PlayerAvatar.instance.</summary>
-    public static PlayerAvatar AddPlayer(string name, Vector3 position, bool local = false)
-    {
-        var go = new GameObject("Player " + name) { tag = "Player", layer = LayerMask.AddLayer("Player") };
-        go.transform.position = position;
-        PlayerAvatar player = go.AddComponent<PlayerAvatar>();
-        player.playerName = name;
-        player.playerHealth = go.AddComponent<PlayerHealth>();
-        player.photonView = go.AddComponent<PhotonView>();
-        go.AddComponent<PlayerController>().playerAvatarScript = player;
-        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
-        body.center = new Vector3(0f, 0.9f, 0f);
-        body.height = 1.8f;
-        body.radius = 0.35f;
-        player.tumble = Child(go.transform, "Tumble").gameObject.AddComponent<PlayerTumble>();
-        player.tumble.playerAvatar = player;
-        player.tumble.transform.localPosition = new Vector3(0f, 0.4f, 0f);
-        player.PlayerVisionTarget = go.AddComponent<PlayerVisionTarget>();
-        player.PlayerVisionTarget.VisionTransform = Child(go.transform, "Vision");
-        player.PlayerVisionTarget.VisionTransform.localPosition = new Vector3(0f, 1.5f, 0f);
-        GameDirector.instance.PlayerList.Add(player);
-        if (local) PlayerAvatar.instance = player;
-        return player;
     }
 
     /// <summary>
@@ -72,7 +47,7 @@ public static class GameHost
         for (int frames = Mathf.RoundToInt(seconds / step); frames > 0; frames--) Engine.Step(step);
     }
 
-    static Transform Child(Transform parent, string name)
+    internal static Transform Child(Transform parent, string name)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);

@@ -4,6 +4,34 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 
+public static partial class GameHost
+{
+    /// <summary>A player standing at a spot; the local one becomes PlayerAvatar.instance.</summary>
+    public static PlayerAvatar AddPlayer(string name, Vector3 position, bool local = false)
+    {
+        var go = new GameObject("Player " + name) { tag = "Player", layer = LayerMask.AddLayer("Player") };
+        go.transform.position = position;
+        PlayerAvatar player = go.AddComponent<PlayerAvatar>();
+        player.playerName = name;
+        player.playerHealth = go.AddComponent<PlayerHealth>();
+        player.photonView = go.AddComponent<PhotonView>();
+        go.AddComponent<PlayerController>().playerAvatarScript = player;
+        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+        body.center = new Vector3(0f, 0.9f, 0f);
+        body.height = 1.8f;
+        body.radius = 0.35f;
+        player.tumble = Child(go.transform, "Tumble").gameObject.AddComponent<PlayerTumble>();
+        player.tumble.playerAvatar = player;
+        player.tumble.transform.localPosition = new Vector3(0f, 0.4f, 0f);
+        player.PlayerVisionTarget = go.AddComponent<PlayerVisionTarget>();
+        player.PlayerVisionTarget.VisionTransform = Child(go.transform, "Vision");
+        player.PlayerVisionTarget.VisionTransform.localPosition = new Vector3(0f, 1.5f, 0f);
+        GameDirector.instance.PlayerList.Add(player);
+        if (local) PlayerAvatar.instance = player;
+        return player;
+    }
+}
+
 public sealed class PlayerAvatar : MonoBehaviour
 {
     public static PlayerAvatar instance;

@@ -28,6 +28,9 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         AnimationCurve rolloff;
 
+        // Moves every playing source on by a frame.
+        internal static void Advance(float deltaTime) { }
+
         public void Play() => isPlaying = clip;
         public void Stop() => isPlaying = false;
         public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) { }

@@ -338,7 +338,7 @@ public static class Engine
     /// <summary>Exceptions thrown from messages and coroutines, which Unity logs and goes on past.</summary>
     public static readonly List<Exception> Errors = [];
 
-    /// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, then the destroys that are due.</summary>
+    /// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, the sound playing on, then the destroys that are due.</summary>
     public static void Step(float deltaTime)
     {
         Time.deltaTime = deltaTime;
@@ -351,6 +351,7 @@ public static class Engine
         foreach (var co in Coroutines.ToList()) co.Step();
         Coroutines.RemoveAll(c => c.done);
         foreach (var b in live.Where(b => b.started && b.isActiveAndEnabled)) Send(b, "LateUpdate", true);
+        AudioSource.Advance(deltaTime);
         foreach (var doom in Doomed.Where(d => d.when <= Time.time).ToList())
         {
             Doomed.Remove(doom);
