@@ -2,14 +2,22 @@
 // game's lasting objects and to put the enemy prefabs that the plug-in loads into the resources.
 using Photon.Pun;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.Audio;
 
 public static partial class GameHost
 {
+    /// <summary>For a host: the run's stats that the enemy director's gates read (levels completed this run, runs played).</summary>
+    public static int LevelsCompleted, RunsPlayed;
+
     /// <summary>A fresh game: the engine reset, the game's directors made, and the enemy prefabs in the resources.</summary>
     public static void Boot()
     {
         Engine.Reset();
+        LevelsCompleted = RunsPlayed = 0;
+        Multiplayer = false;
+        PhotonNetwork.IsMasterClient = true;
+        NavMesh.SetFloor(null);
         var game = new GameObject("Game");
         game.AddComponent<EnemyDirector>();
         GameDirector director = game.AddComponent<GameDirector>();
@@ -24,8 +32,8 @@ public static partial class GameHost
     }
 
     /// <summary>
-    /// A level with a point at each spot (the first is the truck), generated: the enemy director then
-    /// spawns what the level's gates allow.
+    /// A level with a point at each spot (the first is the truck) on a floor at the truck's height,
+    /// generated: the enemy director then spawns what the level's gates allow.
     /// </summary>
     public static LevelGenerator Generate(params Vector3[] points)
     {
@@ -37,6 +45,7 @@ public static partial class GameHost
             point.position = points[i];
             point.gameObject.AddComponent<LevelPoint>().Truck = i == 0;
         }
+        NavMesh.SetFloor(points[0].y);
         generator.Generated = true;
         return generator;
     }

@@ -1,6 +1,8 @@
 // Stand-in for the game's players and props (the game is not available here): the avatar, its
-// health, tumble, controller and vision target, grabbable objects, and the post-processing overrides.
+// health, tumble, controller and vision target, grabbable objects, the post-processing overrides, and the layers
+// that block sight.
 using System.Collections.Generic;
+using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 
@@ -21,6 +23,7 @@ public static partial class GameHost
         body.height = 1.8f;
         body.radius = 0.35f;
         player.tumble = Child(go.transform, "Tumble").gameObject.AddComponent<PlayerTumble>();
+        player.tumble.gameObject.AddComponent<Rigidbody>();
         player.tumble.playerAvatar = player;
         player.tumble.transform.localPosition = new Vector3(0f, 0.4f, 0f);
         player.PlayerVisionTarget = go.AddComponent<PlayerVisionTarget>();
@@ -29,6 +32,17 @@ public static partial class GameHost
         GameDirector.instance.PlayerList.Add(player);
         if (local) PlayerAvatar.instance = player;
         return player;
+    }
+
+    /// <summary>A grabbable prop (a box on the props' layer) at a spot.</summary>
+    public static PhysGrabObject AddProp(Vector3 position)
+    {
+        var go = new GameObject("Prop") { tag = "Phys Grab Object", layer = LayerMask.AddLayer("PhysGrabObject") };
+        go.transform.position = position;
+        go.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+        PhysGrabObject prop = go.AddComponent<PhysGrabObject>();
+        prop.impactDetector = go.AddComponent<PhysGrabObjectImpactDetector>();
+        return prop;
     }
 }
 
@@ -52,17 +66,35 @@ public sealed class PlayerHealth : MonoBehaviour
 {
     public int health = 100;
 
-    public void Hurt(int damage, bool savingGrace, int enemyIndex = -1) => health -= damage;
-    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) => health -= damage;
+    /// <summary>Takes health, down to zero, which disables the player.</summary>
+    public void Hurt(int damage, bool savingGrace, int enemyIndex = -1)
+    {
+        health = Mathf.Max(0, health - damage);
+        if (health == 0) GetComponent<PlayerAvatar>().isDisabled = true;
+    }
+
+    /// <summary>Another machine's player hurt from here: the same, for the one who owns it.</summary>
+    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) => Hurt(damage, savingGrace, enemyIndex);
 }
 
 public sealed class PlayerTumble : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
+    float overrideLeft;
+
     public void TumbleRequest(bool isTumbling, bool playerInput) => playerAvatar.isTumbling = isTumbling;
-    public void TumbleForce(Vector3 force) { }
-    public void TumbleTorque(Vector3 torque) { }
-    public void TumbleOverrideTime(float time) { }
+    public void TumbleForce(Vector3 force) => Body.velocity += force / Body.mass;
+    public void TumbleTorque(Vector3 torque) => Body.angularVelocity += torque / Body.mass;
+
+    /// <summary>Holds the tumble for a time, then ends it.</summary>
+    public void TumbleOverrideTime(float time) => overrideLeft = time;
+
+    Rigidbody Body => GetComponent<Rigidbody>();
+
+    void Update()
+    {
+        if (overrideLeft > 0f && (overrideLeft -= Time.deltaTime) <= 0f) TumbleRequest(false, false);
+    }
 }
 
 public sealed class PlayerController : MonoBehaviour
@@ -84,7 +116,7 @@ public sealed class PhysGrabObjectImpactDetector : MonoBehaviour
 public sealed class PhysGrabObject : MonoBehaviour
 {
     public List<PhysGrabber> playerGrabbing = [];
-    public Vector3 centerPoint;
+    public Vector3 centerPoint => transform.position;
     public PhysGrabObjectImpactDetector impactDetector;
 }
 
@@ -92,16 +124,27 @@ public sealed class PostProcessing : MonoBehaviour
 {
     public static PostProcessing Instance;
 
+    /// <summary>The overrides last asked for, held.</summary>
+    public Color vignetteColor;
+    public float vignetteIntensity, saturation, contrast;
+
     void Awake() => Instance = this;
 
-    public void VignetteOverride(Color color, float intensity, float smoothness, float speedIn, float speedOut, float time, GameObject obj) { }
-    public void SaturationOverride(float amount, float speedIn, float speedOut, float time, GameObject obj) { }
-    public void ContrastOverride(float amount, float speedIn, float speedOut, float time, GameObject obj) { }
+    public void VignetteOverride(Color color, float intensity, float smoothness, float speedIn, float speedOut, float time, GameObject obj)
+        => (vignetteColor, vignetteIntensity) = (color, intensity);
+
+    public void SaturationOverride(float amount, float speedIn, float speedOut, float time, GameObject obj)
+        => saturation = amount;
+
+    public void ContrastOverride(float amount, float speedIn, float speedOut, float time, GameObject obj)
+        => contrast = amount;
 }
 
 public static partial class SemiFunc
 {
-    public static LayerMask LayerMaskGetVisionObstruct() => LayerMask.GetMask("Default", "Player", "PhysGrabObject", "Enemy");
-    public static LayerMask LayerMaskGetPhysGrabObject() => LayerMask.GetMask("PhysGrabObject");
+    // Walls (and here the monsters' colliders) sit on Default, players on Player, props on PhysGrabObject.
+    public static LayerMask LayerMaskGetVisionObstruct() => Layers("Default", "Player", "PhysGrabObject", "Enemy");
+    public static LayerMask LayerMaskGetPhysGrabObject() => Layers("PhysGrabObject");
+    static int Layers(params string[] names) => names.Aggregate(0, (mask, name) => mask | 1 << LayerMask.AddLayer(name));
     public static int EnemyGetIndex(Enemy enemy) => EnemyDirector.instance ? EnemyDirector.instance.enemiesSpawned.FindIndex(p => p.Enemy == enemy) : -1;
 }

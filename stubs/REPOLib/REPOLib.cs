@@ -33,18 +33,8 @@ namespace REPOLib.Modules
             EnemyDirector.Register(setup);
         }
 
-        /// <summary>A copy of each of the setup's spawn objects at the spot, listed and spawned; the spawned parents.</summary>
-        public static List<EnemyParent> SpawnEnemy(EnemySetup enemySetup, Vector3 position, Quaternion rotation, bool spawnDespawned = true)
-        {
-            var spawned = new List<EnemyParent>();
-            foreach (GameObject prefab in enemySetup.spawnObjects)
-            {
-                EnemyParent parent = Object.Instantiate(prefab, position, rotation).GetComponent<EnemyParent>();
-                EnemyDirector.instance.enemiesSpawned.Add(parent);
-                if (!spawnDespawned) parent.Spawn();
-                spawned.Add(parent);
-            }
-            return spawned;
-        }
+        /// <summary>A copy of each of the setup's spawn objects at the spot, listed and spawned (or despawned, to come later); the parents.</summary>
+        public static List<EnemyParent> SpawnEnemy(EnemySetup enemySetup, Vector3 position, Quaternion rotation, bool spawnDespawned = true) =>
+            EnemyDirector.instance.Spawn(enemySetup, position, rotation, spawnDespawned);
     }
 }

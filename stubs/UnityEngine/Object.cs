@@ -308,7 +308,8 @@ public static class Time
 
 public static class Application
 {
-    public static string temporaryCachePath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-standin-cache");
+    // One per process, so runs side by side don't write the same files.
+    public static string temporaryCachePath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-standin-cache", Environment.ProcessId.ToString());
 }
 
 public static class Resources

@@ -39,19 +39,35 @@ namespace UnityEngine.AI
         public int agentTypeID;
     }
 
+    /// <summary>One flat floor, endless, at a height that a host lays, walked in straight lines by the one agent type, 0.</summary>
     public static class NavMesh
     {
         public const int AllAreas = -1;
+        static float? floor;
+
+        /// <summary>For a host: the floor's height (null: no floor).</summary>
+        public static void SetFloor(float? height) => floor = height;
+
         public static int GetSettingsCount() => 1;
         public static NavMeshBuildSettings GetSettingsByIndex(int index) => new();
 
+        /// <summary>The nearest point of the floor, if it is within maxDistance.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
         {
-            hit = default;
-            return false;
+            var on = new Vector3(sourcePosition.x, floor ?? 0f, sourcePosition.z);
+            bool found = floor.HasValue && filter.agentTypeID == 0 && Mathf.Abs(on.y - sourcePosition.y) <= maxDistance;
+            hit = new NavMeshHit { position = found ? on : Vector3.zero, hit = found };
+            return found;
         }
 
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) => false;
+        /// <summary>A straight, complete path when both ends lie on the floor.</summary>
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path)
+        {
+            bool on = SamplePosition(sourcePosition, out NavMeshHit a, 0.01f, filter) & SamplePosition(targetPosition, out NavMeshHit b, 0.01f, filter);
+            path.corners = on ? [a.position, b.position] : [];
+            path.status = on ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
+            return on;
+        }
     }
 }
 
