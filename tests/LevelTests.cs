@@ -112,6 +112,8 @@ public sealed class LevelTests
         Assert.Equal(1, host.Lines(": drifting toward You's area"));      // to one of the four points nearest you
         Assert.Contains(SemiFunc.LevelPointsGetAll().Where(p => !p.Truck).OrderBy(p => Vector3.Distance(p.transform.position, Levels.You)).Take(4),
             p => Vector3.Distance(p.transform.position, agent.Destination) < 0.01f);
+        GameHost.Run(2.5f);                                                 // the first beep comes 4-10 s after he spawns
+        Assert.Contains(Levels.Dalek.GetComponentsInChildren<AudioSource>(), s => s.clip && s.clip.name.StartsWith("Dalek idle"));
     }
 
     [Fact]
