@@ -21,15 +21,11 @@ namespace REPOLib.Modules
 
     public static class Enemies
     {
-        static readonly List<EnemySetup> registered = [];
-        public static IReadOnlyList<EnemySetup> RegisteredEnemies => registered;
-
         /// <summary>Keeps the content's spawn objects on its setup and lists the setup in the director's pool for its tier.</summary>
         public static void RegisterEnemy(EnemyContent content)
         {
             EnemySetup setup = content.Setup;
             setup.spawnObjects = [.. content.SpawnObjects];
-            registered.Add(setup);
             EnemyDirector.Register(setup);
         }
 

@@ -50,7 +50,6 @@ namespace UnityEngine
         /// <summary>The play position in the clip, in seconds.</summary>
         public float time
         {
-            get => position;
             set => position = clip ? Mathf.Clamp(value, 0f, clip.length) : 0f;
         }
 

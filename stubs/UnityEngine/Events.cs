@@ -7,7 +7,6 @@ using System.Linq;
 namespace UnityEngine.Events;
 
 public delegate void UnityAction();
-public delegate void UnityAction<T0>(T0 arg0);
 
 public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
 
@@ -26,9 +25,6 @@ public abstract class UnityEventBase
     public int GetPersistentEventCount() => persistent.Count;
     public Object GetPersistentTarget(int index) => persistent[index].target;
     public void SetPersistentListenerState(int index, UnityEventCallState state) => persistent[index].state = state;
-
-    /// <summary>For a host building a prefab: a listener saved with it, a method called by name on the target.</summary>
-    internal void AddPersistentListener(Object target, string method) => persistent.Add(new Persistent { target = target, method = method });
 
     protected void Raise(params object[] args)
     {
@@ -50,13 +46,5 @@ public abstract class UnityEventBase
 public class UnityEvent : UnityEventBase
 {
     public void AddListener(UnityAction call) => listeners.Add(call);
-    public void RemoveListener(UnityAction call) => listeners.Remove(call);
     public void Invoke() => Raise();
-}
-
-public class UnityEvent<T0> : UnityEventBase
-{
-    public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-    public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-    public void Invoke(T0 arg0) => Raise(arg0);
 }

@@ -32,8 +32,6 @@ public class Object
     public override int GetHashCode() => base.GetHashCode();
     public override string ToString() => $"{name} ({GetType().Name})";
 
-    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
     {
         T copy = Instantiate(original, null);
@@ -97,8 +95,6 @@ public sealed class GameObject : Object
     public string tag = "Untagged";
     public int layer;
 
-    public GameObject() : this("New Game Object") { }
-
     public GameObject(string name)
     {
         this.name = name;
@@ -107,7 +103,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => (Transform)components[0];
-    public GameObject gameObject => this;
     public bool activeSelf => active;
     public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -191,10 +186,8 @@ public class Component : Object
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject.transform;
     public override string name { get => gameObject.name; set => gameObject.name = value; }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public bool CompareTag(string t) => gameObject.CompareTag(t);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -236,65 +229,30 @@ public class MonoBehaviour : Behaviour
         co.Step();
         return co;
     }
-
-    public void StopCoroutine(Coroutine routine) => routine?.Stop();
-    public void StopAllCoroutines() => Engine.Coroutines.Where(c => c.owner == this).ToList().ForEach(c => c.Stop());
-}
-
-public class YieldInstruction { }
-
-public sealed class WaitForSeconds(float seconds) : YieldInstruction
-{
-    internal readonly float seconds = seconds;
 }
 
 /// <summary>Anything a coroutine can wait on until it is done.</summary>
-public class AsyncOperation : YieldInstruction
+public class AsyncOperation
 {
-    public virtual bool isDone { get; protected set; }
+    public virtual bool isDone { get; }
 }
 
-public sealed class Coroutine : YieldInstruction
+public sealed class Coroutine
 {
     internal readonly MonoBehaviour owner;
-    readonly Stack<IEnumerator> stack = new();
-    object waiting;
-    float until;
+    readonly IEnumerator routine;
     internal bool done;
 
-    internal Coroutine(MonoBehaviour owner, IEnumerator routine)
-    {
-        this.owner = owner;
-        stack.Push(routine);
-    }
+    internal Coroutine(MonoBehaviour owner, IEnumerator routine) => (this.owner, this.routine) = (owner, routine);
 
-    internal void Stop() => done = true;
-
+    // Runs on to the next yield: a yielded operation is waited on until it is done, anything else for a frame.
     internal void Step()
     {
-        while (!done)
-        {
-            if (!owner || !owner.gameObject.activeInHierarchy) { done = true; return; }
-            if (waiting is AsyncOperation op && !op.isDone || waiting is Coroutine co && !co.done || waiting is WaitForSeconds && Time.time < until) return;
-            waiting = null;
-            IEnumerator top = stack.Peek();
-            bool more;
-            try { more = top.MoveNext(); }
-            catch (Exception e) { Engine.Report(e); done = true; return; }
-            if (!more)
-            {
-                stack.Pop();
-                if (stack.Count == 0) done = true;
-                continue;
-            }
-            switch (top.Current)
-            {
-                case IEnumerator inner: stack.Push(inner); continue;
-                case WaitForSeconds w: until = Time.time + w.seconds; waiting = w; return;
-                case null: waiting = null; return;
-                default: waiting = top.Current; if (waiting is AsyncOperation or Coroutine) continue; return;
-            }
-        }
+        if (done) return;
+        if (!owner || !owner.gameObject.activeInHierarchy) { done = true; return; }
+        if (routine.Current is AsyncOperation { isDone: false }) return;
+        try { done = !routine.MoveNext(); }
+        catch (Exception e) { Engine.Report(e); done = true; }
     }
 }
 

@@ -15,11 +15,6 @@ public struct LayerMask
     public static implicit operator int(LayerMask mask) => mask.value;
     public static implicit operator LayerMask(int value) => new() { value = value };
 
-    /// <summary>A layer's number by name, -1 when there is none. A host names its layers with AddLayer.</summary>
-    public static int NameToLayer(string name) => names.IndexOf(name);
-    public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
-    public static int GetMask(params string[] layers) => layers.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
-
     /// <summary>For a host: gives a layer name the next free number.</summary>
     public static int AddLayer(string name)
     {
@@ -32,7 +27,6 @@ public class Collider : Component
 {
     public bool enabled = true;
     public bool isTrigger;
-    public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 }
 
 public sealed class CapsuleCollider : Collider
@@ -56,7 +50,6 @@ public sealed class SphereCollider : Collider
 public sealed class Rigidbody : Component
 {
     public float mass = 1f;
-    public bool isKinematic;
     public Vector3 velocity, angularVelocity;
 }
 

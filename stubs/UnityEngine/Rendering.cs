@@ -67,29 +67,31 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => values[property] = value;
         public void SetColor(int id, Color value) => SetColor(Shader.NameOf(id), value);
         public Color GetColor(string property) => values.TryGetValue(property, out object v) ? (Color)v : Color.white;
-        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => values.TryGetValue(property, out object v) ? (float)v : 0f;
         public void SetInt(string property, int value) => values[property] = (float)value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => values["tag " + tag] = value;
     }
 
     public class Texture : Object
     {
         public TextureWrapMode wrapModeU, wrapModeV;
-        public TextureWrapMode wrapMode { get => wrapModeU; set => wrapModeU = wrapModeV = value; }
+        public TextureWrapMode wrapMode { set => wrapModeU = wrapModeV = value; }
     }
 
-    public sealed class Texture2D(int w, int h, TextureFormat textureFormat, bool mipChain) : Texture
+    public sealed class Texture2D : Texture
     {
-        readonly Color[] pixels = new Color[w * h];
-        public TextureFormat format => textureFormat;
-        public int width => w;
-        public int height => h;
+        readonly Color[] pixels;
+
+        // The format and mip levels are the renderer's business, so only the pixels are kept.
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        {
+            this.width = width;
+            pixels = new Color[width * height];
+        }
+
+        public int width { get; }
         public void SetPixel(int x, int y, Color colour) => pixels[y * width + x] = colour;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -103,13 +105,11 @@ namespace UnityEngine
 
         public int subMeshCount
         {
-            get => subMeshes.Count;
             set { while (subMeshes.Count > value) subMeshes.RemoveAt(subMeshes.Count - 1); while (subMeshes.Count < value) subMeshes.Add([]); }
         }
 
-        public int[] triangles { get => subMeshes.SelectMany(t => t).ToArray(); set { subMeshCount = 1; subMeshes[0] = value; } }
+        public int[] triangles { set { subMeshCount = 1; subMeshes[0] = value; } }
         public void SetTriangles(int[] indices, int subMesh) => subMeshes[subMesh] = indices;
-        public int[] GetTriangles(int subMesh) => subMeshes[subMesh];
         public void RecalculateBounds() { }
     }
 
@@ -119,8 +119,8 @@ namespace UnityEngine
         public Material[] sharedMaterials = [];
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = [value]; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public Material sharedMaterial { set => sharedMaterials = [value]; }
+        public Material material { set => sharedMaterial = value; }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -128,7 +128,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class LineRenderer : Renderer
@@ -141,7 +140,7 @@ namespace UnityEngine
         public float widthMultiplier = 1f;
         public Color startColor = Color.white, endColor = Color.white;
 
-        public int positionCount { get => points.Length; set => System.Array.Resize(ref points, value); }
+        public int positionCount { set => System.Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
         public Vector3 GetPosition(int index) => points[index];
     }

@@ -1,11 +1,10 @@
 // Stand-in for Unity's Transform (Unity is not available here): the hierarchy, with local and world
 // position, rotation and scale worked out through the parents.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public sealed class Transform : Component, IEnumerable
+public sealed class Transform : Component
 {
     internal readonly List<Transform> children = [];
     Transform above;
@@ -13,11 +12,7 @@ public sealed class Transform : Component, IEnumerable
     public Quaternion localRotation = Quaternion.identity;
     public Vector3 localScale = Vector3.one;
 
-    public Transform parent { get => above; set => SetParent(value, true); }
-    public Transform root => above == null ? this : above.root;
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
-    public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+    public Transform parent => above;
 
     public Vector3 position
     {
@@ -31,12 +26,9 @@ public sealed class Transform : Component, IEnumerable
         set => localRotation = above == null ? value : Quaternion.Inverse(above.rotation) * value;
     }
 
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => above == null ? localScale : Vector3.Scale(above.lossyScale, localScale);
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 forward => rotation * Vector3.forward;
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     public void SetPositionAndRotation(Vector3 p, Quaternion r)
     {
@@ -46,17 +38,9 @@ public sealed class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
     public Vector3 InverseTransformPoint(Vector3 p) => Divide(Quaternion.Inverse(rotation) * (p - position), lossyScale);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
     static Vector3 Divide(Vector3 v, Vector3 s) => new(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
-
-    public void LookAt(Vector3 point)
-    {
-        if ((point - position).sqrMagnitude > 0f) rotation = Quaternion.LookRotation(point - position);
-    }
-
-    public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform p, bool worldPositionStays)
     {
