@@ -35,27 +35,20 @@ public class Object
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
     {
         T copy = Instantiate(original, null);
-        Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-        t?.SetPositionAndRotation(position, rotation);
+        ((GameObject)(object)copy).transform.SetPositionAndRotation(position, rotation);
         return copy;
     }
 
+    // The plug-in and the game instantiate whole GameObjects only.
     public static T Instantiate<T>(T original, Transform parent) where T : Object
     {
-        if (original is ScriptableObject)
-        {
-            var asset = (T)Activator.CreateInstance(original.GetType());
-            Cloner.CopyFields(original, asset, new Dictionary<Object, Object>(), typeof(ScriptableObject));
-            asset.name = original.name + "(Clone)";
-            return asset;
-        }
-        GameObject source = original as GameObject ?? ((Component)(object)original).gameObject;
+        var source = (GameObject)(object)original;
         var map = new Dictionary<Object, Object>();
         GameObject root = Cloner.Tree(source, map);
         root.name = source.name + "(Clone)";
         foreach (var (from, to) in map.ToList())
             if (from is Component c && c is not Transform)
-                Cloner.CopyFields(c, to, map, typeof(Component));
+                Cloner.CopyFields(c, (Component)to, map);
         root.transform.SetParent(parent, false);
         if (root.activeInHierarchy) Engine.Wake(root);
         return (T)map[original];
@@ -408,21 +401,22 @@ static class Cloner
         return copy;
     }
 
-    internal static void CopyFields(object from, object to, Dictionary<Object, Object> map, Type stop)
+    internal static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
     {
-        for (Type t = from.GetType(); t != stop && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
+        for (Type t = from.GetType(); t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
             foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 if (!f.IsInitOnly || f.FieldType.IsValueType) f.SetValue(to, Map(f.GetValue(from), map));
                 else if (f.GetValue(to) is IList list && f.GetValue(from) is IList items) { list.Clear(); foreach (object i in items) list.Add(Map(i, map)); }
     }
 
-    // References into the cloned tree point at the clones; events, lists and arrays are copied, never shared.
+    // References into the cloned tree point at the clones; lists and arrays are copied, never shared, and
+    // events start afresh, since run-time listeners are never saved with a prefab.
     static object Map(object value, Dictionary<Object, Object> map)
     {
         switch (value)
         {
             case Object o: return map.TryGetValue(o, out Object twin) ? twin : o;
-            case UnityEventBase e: return e.Clone(o => (Object)Map(o, map));
+            case UnityEventBase: return Activator.CreateInstance(value.GetType());
             case Array a:
                 var copy = Array.CreateInstance(a.GetType().GetElementType()!, a.Length);
                 for (int i = 0; i < a.Length; i++) copy.SetValue(Map(a.GetValue(i), map), i);

@@ -52,7 +52,7 @@ public sealed class Transform : Component
         above?.children.Remove(this);
         Engine.Roots.Remove(gameObject);
         above = p;
-        if (p == null) { if (!gameObject.destroyed) Engine.Roots.Add(gameObject); }
+        if (p == null) Engine.Roots.Add(gameObject);
         else p.children.Add(this);
         if (worldPositionStays)
         {
