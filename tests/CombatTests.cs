@@ -17,11 +17,9 @@ public sealed class CombatTests
         var host = new Host(Base + cfg).Load();
         ann = GameHost.AddPlayer("Ann", at, local: true);
         GameHost.Generate(new Vector3(0f, 0f, -30f));
-        brain = REPOLib.Modules.Enemies.SpawnEnemy(Shell.Setup, Vector3.zero, Quaternion.identity, false)[0].GetComponentInChildren<Brain>();
+        brain = Host.Spawn();
         return host;
     }
-
-    static Body BodyOf(Brain brain) => brain.GetComponentInParent<EnemyParent>().GetComponentInChildren<Body>();
 
     /// <summary>Runs frames for a time, noting when the player's health changes.</summary>
     static List<(float at, int health)> Watch(PlayerAvatar player, float seconds)
@@ -44,7 +42,7 @@ public sealed class CombatTests
         GameHost.Run(0.5f);
 
         Assert.Single(host.Log, l => l.EndsWith(": spotted Ann, 6 m"));
-        Assert.True(BodyOf(brain).Locked);
+        Assert.True(Host.BodyOf(brain).Locked);
         Assert.Empty(Engine.Errors);
     }
 
@@ -63,8 +61,8 @@ public sealed class CombatTests
 
         Assert.True(ann.isDisabled);
         Assert.Contains(host.Log, l => l.EndsWith(": Ann is down"));
-        Assert.False(BodyOf(brain).Locked);
-        Assert.False(BodyOf(brain).Gun.Busy);
+        Assert.False(Host.BodyOf(brain).Locked);
+        Assert.False(Host.BodyOf(brain).Gun.Busy);
     }
 
     [Fact]
@@ -130,7 +128,7 @@ public sealed class CombatTests
     public void Shots_StopAtWalls_HurtOtherMonstersAndProps_NeverHimself_AndABeamWithoutShockOnlyHurts()
     {
         using var host = Fight("[Gun]\nEnemyDamagePerShot = 7\n[Beam]\nShockSeconds = 0\n", new Vector3(0f, 0f, -6f), out PlayerAvatar ann, out Brain brain);
-        Gun gun = BodyOf(brain).Gun;
+        Gun gun = Host.BodyOf(brain).Gun;
         PlayerAvatar bo = GameHost.AddPlayer("Bo", new Vector3(0f, 0f, 9f));
         Collider wall = new GameObject("Wall").AddComponent<BoxCollider>();
         wall.transform.position = new Vector3(0f, 1.5f, 5f);
@@ -157,7 +155,7 @@ public sealed class CombatTests
         Assert.Equal(hisHealth, his.healthCurrent);
 
         // A beam through his own back to Ann, who is out of his sight: hurt once, not knocked over.
-        gun.Beam(Brain.Chest(ann) - BodyOf(brain).GunTip, 0.05f, 0.5f);
+        gun.Beam(Brain.Chest(ann) - Host.BodyOf(brain).GunTip, 0.05f, 0.5f);
         GameHost.Run(1f);
         Assert.Equal(50, ann.playerHealth.health);
         Assert.False(ann.isTumbling);

@@ -36,6 +36,12 @@ internal sealed class Host : IDisposable
         return this;
     }
 
+    /// <summary>A Dalek spawned at the origin as the debug key does, facing +z.</summary>
+    internal static Brain Spawn() =>
+        REPOLib.Modules.Enemies.SpawnEnemy(Shell.Setup, Vector3.zero, Quaternion.identity, false)[0].GetComponentInChildren<Brain>();
+
+    internal static Body BodyOf(Brain brain) => brain.GetComponentInParent<EnemyParent>().GetComponentInChildren<Body>();
+
     void Heard(object? source, LogEventArgs line) => Log.Add($"{line.Level}: {line.Data}");
 
     public void Dispose()

@@ -20,13 +20,8 @@ public sealed class NetTests : IDisposable
         a = GameHost.AddPlayer("A", at, local: true);
         b = GameHost.AddPlayer("B", new Vector3(20f, 0f, 0f));
         GameHost.Generate(new Vector3(0f, 0f, -20f), Vector3.zero, new Vector3(10f, 0f, 0f));
-        return Spawn();
+        return Host.Spawn();
     }
-
-    static Brain Spawn() =>
-        REPOLib.Modules.Enemies.SpawnEnemy(Shell.Setup, Vector3.zero, Quaternion.identity, false)[0].GetComponentInChildren<Brain>();
-
-    static Body BodyOf(Brain brain) => brain.GetComponentInParent<EnemyParent>().GetComponentInChildren<Body>();
 
     static LineRenderer Bolt(Body body) => body.Gun.transform.Find("Core").GetComponent<LineRenderer>();
 
@@ -37,7 +32,7 @@ public sealed class NetTests : IDisposable
         GameHost.Multiplayer = true;
         Brain dalek = Level(new Vector3(0f, 0f, 6f));
         GameHost.Run(0.1f);
-        Body body = BodyOf(dalek);
+        Body body = Host.BodyOf(dalek);
         PhotonView view = dalek.GetComponent<PhotonView>();
         view.RPC("SayRPC", RpcTarget.All, "combat", 1);
         Assert.True(body.Talking);
@@ -61,10 +56,10 @@ public sealed class NetTests : IDisposable
         var sent = new PhotonStream(true);
         view.SerializeView(sent, FromHost);
         PhotonNetwork.IsMasterClient = false;
-        Brain mirror = Spawn();
+        Brain mirror = Host.Spawn();
         mirror.GetComponent<PhotonView>().SerializeView(new PhotonStream(false, sent.ToArray()), FromHost);
         GameHost.Run(1f);
-        Body shown = BodyOf(mirror);
+        Body shown = Host.BodyOf(mirror);
         Assert.Equal(new Vector3(0f, 1.5f, 6f), shown.LookAt);   // A's eyes
         Assert.True(shown.Locked);
         Assert.True(shown.Gun.Busy);
@@ -78,7 +73,7 @@ public sealed class NetTests : IDisposable
     {
         using var host = new Host(Cfg).Load();
         Brain dalek = Level(new Vector3(0f, 0f, -15f));
-        Body body = BodyOf(dalek);
+        Body body = Host.BodyOf(dalek);
         PhotonView view = dalek.GetComponent<PhotonView>();
         GameHost.Run(0.02f);
 
@@ -109,7 +104,7 @@ public sealed class NetTests : IDisposable
         GameHost.Multiplayer = true;
         PhotonNetwork.IsMasterClient = false;
         Brain dalek = Level(new Vector3(0f, 0f, -15f));
-        Body body = BodyOf(dalek);
+        Body body = Host.BodyOf(dalek);
         PhotonView view = dalek.GetComponent<PhotonView>();
         object[] update = [true, new Vector3(1f, 2f, 3f), false, true, new Vector3(4f, 5f, 6f)];
 

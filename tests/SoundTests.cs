@@ -12,7 +12,7 @@ public sealed class SoundTests
         using var host = new Host("[Debug]\nVerboseLogging = true\n").Load();
         PlayerAvatar me = GameHost.AddPlayer("me", new Vector3(0f, 0f, 6f), local: true);
         GameHost.Generate(new Vector3(-30f, 0f, 0f), Vector3.zero, new Vector3(10f, 0f, 0f));
-        REPOLib.Modules.Enemies.SpawnEnemy(Shell.Setup, Vector3.zero, Quaternion.identity, false);
+        Host.Spawn();
         GameHost.Run(0.5f);
         Body body = Object.FindObjectOfType<Body>();
         AudioSource theme = body.GetComponent<Theme>().GetComponents<AudioSource>().Single(s => s.spatialBlend == 0f);
