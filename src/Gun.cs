@@ -314,9 +314,9 @@ namespace Dalek
         // Nothing draws while off; flipping the renderers per shot is all the toggling there is.
         void Show(bool on)
         {
-            // Before Init there are no renderers, and when nothing would change the toggles are
-            // skipped.
-            if (!core || core.enabled == on) return;
+            // Before Init there are no renderers. The toggles are skipped only when the core and
+            // the muzzle, which a charge lights without the core, are already as asked.
+            if (!core || (core.enabled == on && muzzle.gameObject.activeSelf == on)) return;
             core.enabled = glow.enabled = on;
             muzzle.gameObject.SetActive(on);
             impact.gameObject.SetActive(on);

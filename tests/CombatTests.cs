@@ -69,6 +69,15 @@ public sealed class CombatTests
     public void Job9_ABeamHurtsOnce_KnocksThePlayerOverAndShocksForShockSeconds()
     {
         using var host = Fight("[Beam]\nChance = 1\nShockSeconds = 1\n[Gun]\nBurstCooldown = 30\n", new Vector3(0f, 0f, 5f), out PlayerAvatar ann, out Brain brain);
+        // A stun during the first charge cuts it off, and the muzzle flash and its lamp with it.
+        Gun gun = Host.BodyOf(brain).Gun;
+        for (int frames = 0; frames < 300 && !gun.Beaming; frames++) Engine.Step(0.02f);
+        GameHost.Run(0.2f);
+        brain.GetComponent<Enemy>().Stun(1f);
+        GameHost.Run(0.5f);
+        Assert.False(gun.transform.Find("Muzzle").gameObject.activeSelf);
+        Assert.False(gun.transform.Find("MuzzleLight").GetComponent<Light>().enabled);
+
         (float at, int health) hit = default;
         for (int frames = 0; frames < 300 && hit.health == 0; frames++)
         {
