@@ -311,9 +311,10 @@ public static class Engine
         }
     }
 
-    /// <summary>Destroys every object and restarts the clocks, as a new run of the game would.</summary>
+    /// <summary>Destroys every object, lets every key up and restarts the clocks, as a new run of the game would.</summary>
     public static void Reset()
     {
+        InputSystem.Keyboard.current.keys.Clear();
         foreach (GameObject go in Roots.ToList()) go.Kill();
         Object.Live.Clear();
         Coroutines.Clear();

@@ -95,7 +95,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class Keyboard
     {
-        readonly Dictionary<Key, KeyControl> keys = [];
+        internal readonly Dictionary<Key, KeyControl> keys = [];
         public static Keyboard current { get; } = new();
         public KeyControl this[Key key] => keys.TryGetValue(key, out KeyControl k) ? k : keys[key] = new KeyControl();
 
