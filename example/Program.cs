@@ -1,7 +1,8 @@
 // The start: does the hosts' part around the plug-in, and no more. As BepInEx, it keeps the config in
 // BepInEx/config under the current folder and adds the plug-in to a loader object, whose own Awake binds
-// the settings, registers the Dalek and makes his world. As the game, it generates a small level with the
-// local player and one more, so that the enemy director spawns him, and runs frames for the seconds given.
+// the settings, registers the Dalek and makes his world. As the game, it hosts a shared game, generates a
+// small level with the local player and one more, so that the enemy director spawns him, and runs frames
+// for the seconds given.
 using System;
 using System.Globalization;
 using System.IO;
@@ -12,6 +13,8 @@ using UnityEngine;
 float seconds = args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 60f;
 
 GameHost.Boot();
+// Two players are a shared game, and this machine, the master client, hosts it.
+GameHost.Multiplayer = true;
 Paths.ConfigPath = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
 new GameObject("BepInEx_Manager").AddComponent<Dalek.Plugin>();
 
