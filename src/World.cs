@@ -46,7 +46,7 @@ internal sealed class World : MonoBehaviour
 
     private static bool Pressed(Key key) => key != Key.None && Keyboard.current[key].wasPressedThisFrame;
 
-    /// <summary>Brings him to a level point SpawnMin to SpawnMax metres' walk from the local player, facing them.</summary>
+    /// <summary>Brings him to a level point SpawnMin to SpawnMax metres' walk from the local player; a Dalek newly spawned there faces them, one that exists keeps its heading.</summary>
     private static void Spawn()
     {
         PlayerAvatar me = PlayerAvatar.instance;
