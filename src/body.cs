@@ -119,11 +119,12 @@ sealed class Body : MonoBehaviour
             body.markers[pair.Key] = go;
         }
 
-        // The fixtures. Out on the parts that carry them, so they turn with them.
+        // The fixtures. Out on the parts that carry them, so they turn with them; the dome lamp
+        // sits on the root when there is no dome.
         Fx.Init();
         // "eye_tip" is required here; the dictionary lookup throws if the file lacks it.
         body.eyeLight = body.PointLight("EyeLight", body.markers["eye_tip"], 3.5f);
-        body.domeLight = body.PointLight("DomeLight", body.dome, 3.0f);
+        body.domeLight = body.PointLight("DomeLight", body.dome ? body.dome : root.transform, 3.0f);
         body.domeLight.transform.localPosition = new Vector3(0, 0.18f, 0);
         body.domeLight.color = new Color(1f, 0.9f, 0.7f);
 
