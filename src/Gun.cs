@@ -332,6 +332,15 @@ namespace Dalek
             Show(false);
         }
 
+        // Each gun's materials are its own, so they go with it.
+        void OnDestroy()
+        {
+            Destroy(coreMaterial);
+            Destroy(glowMaterial);
+            Destroy(flashMaterial);
+            if (sparks) Destroy(sparks.GetComponent<ParticleSystemRenderer>().sharedMaterial);
+        }
+
         // Damage from one shot reaching a player, a monster (other than the shooter) or a prop.
         internal void Damage(Collider struck, Vector3 point)
         {

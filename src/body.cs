@@ -394,4 +394,12 @@ sealed class Body : MonoBehaviour
         if (hum) hum.Stop();
         if (voice) voice.Stop();
     }
+
+    // The copied materials and the glows are his own, so they go with him.
+    void OnDestroy()
+    {
+        foreach (var m in materials) Destroy(m);
+        Destroy(eyeGlowMaterial);
+        Destroy(lightGlowMaterial);
+    }
 }

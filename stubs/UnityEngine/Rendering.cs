@@ -119,7 +119,7 @@ namespace UnityEngine
         public Material[] sharedMaterials = [];
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public Material sharedMaterial { set => sharedMaterials = [value]; }
+        public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = [value]; }
         public Material material { set => sharedMaterial = value; }
     }
 
