@@ -114,8 +114,8 @@ sealed class Body : MonoBehaviour
         foreach (var pair in assets.Markers)
         {
             var go = new GameObject(pair.Key).transform;
-            go.SetParent(parts[pair.Value.Item1], false);
-            go.localPosition = pair.Value.Item2;
+            go.SetParent(parts[pair.Value.Part], false);
+            go.localPosition = pair.Value.Position;
             body.markers[pair.Key] = go;
         }
 

@@ -152,7 +152,7 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
         // Host only: take it out of the level.
         if (Net.IsHost)
         {
-            Log($"destroyed");
+            Log("destroyed");
             // Only the host despawns. The effects above play on every machine.
             parent.Despawn();
         }
@@ -355,14 +355,14 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
 
         // The gun's sights are on a slowly-updating copy of the target's
         // position (see Delayed), plus however fast we think they're moving.
-        Vector3 the = Delayed(seeing ? Chest(target!) : Believed());
+        Vector3 aimPoint = Delayed(seeing ? Chest(target!) : Believed());
         float track = Plugin.TrackSpeed.Value;
         // The sights move faster the further behind they are. Example: TrackSpeed 2 and a 2 m gap
         // give a blend of 0.5, so 5 m/s. A gap of 1 m or less gives 2, and 3 m or more gives 8. If
         // TrackSpeed is above 8, it is used throughout.
         float follow = Mathf.Lerp(track, Mathf.Max(track, CatchUpSpeed),
-            Mathf.InverseLerp(1f, 3f, Vector3.Distance(gun.Aim, the)));
-        gun.Aim = Vector3.MoveTowards(gun.Aim, the, follow * Time.deltaTime);
+            Mathf.InverseLerp(1f, 3f, Vector3.Distance(gun.Aim, aimPoint)));
+        gun.Aim = Vector3.MoveTowards(gun.Aim, aimPoint, follow * Time.deltaTime);
         Face(gun.Aim);
 
         if (burstAt >= 0f)                        // about to point its sights and fire
@@ -469,8 +469,8 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
     void Shoot()
     {
         // Scatters each shot by up to 0.12 m around the aim point.
-        Vector3 direction = gun.Aim + Random.insideUnitSphere * Spread;
-        bool struck = gun.Trace(direction, out Vector3 end, out Vector3 surface, out Collider hit);
+        Vector3 aimPoint = gun.Aim + Random.insideUnitSphere * Spread;
+        bool struck = gun.Trace(aimPoint, out Vector3 end, out Vector3 surface, out Collider hit);
         gun.Damage(hit, end);
         Send(nameof(ShotRPC), end, struck, surface);
     }
@@ -509,9 +509,9 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
     Vector3 Delayed(Vector3 now)
     {
         trail.Enqueue((Time.time, now));
-        float now_t = Time.time - Plugin.ReactionTime.Value;
-        // Keep one stale entry as the "latest at or before now_t" anchor.
-        while (trail.Count > 1 && trail.Peek().time < now_t)
+        float cutoff = Time.time - Plugin.ReactionTime.Value;
+        // Keep one stale entry as the "latest at or before cutoff" anchor.
+        while (trail.Count > 1 && trail.Peek().time < cutoff)
             trail.Dequeue();
         return trail.Peek().pos;
     }

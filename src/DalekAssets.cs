@@ -24,7 +24,7 @@ sealed class DalekAssets
     internal Material[] Materials;
     internal string[] MaterialNames;
     internal Part[] Parts;
-    internal Dictionary<string, (int, Vector3)> Markers = new();
+    internal Dictionary<string, (int Part, Vector3 Position)> Markers = new();
 
     static DalekAssets cached;
     /// <summary>
@@ -83,9 +83,9 @@ sealed class DalekAssets
                 // This is an index into Materials. An index out of range only fails later, when
                 // Body builds the renderers.
                 part.MaterialOfSub[s] = reader.ReadInt32();
-                int index = reader.ReadInt32();
-                var triangles = new int[index];
-                for (int t = 0; t < index; t++) triangles[t] = reader.ReadInt32();
+                int indices = reader.ReadInt32();
+                var triangles = new int[indices];
+                for (int t = 0; t < indices; t++) triangles[t] = reader.ReadInt32();
                 mesh.SetTriangles(triangles, s);
             }
             mesh.RecalculateBounds();
@@ -97,7 +97,7 @@ sealed class DalekAssets
         for (int i = 0; i < count; i++)
         {
             var name = Name(reader);
-            // Item1 is the part index and Item2 the position local to that part. A repeated name
+            // Part is the part index and Position the position local to that part. A repeated name
             // keeps the last entry.
             assets.Markers[name] = (reader.ReadInt32(), V3(reader));
         }

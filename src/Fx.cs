@@ -271,7 +271,7 @@ internal static class Fx
         var ps = go.AddComponent<ParticleSystem>();
         // Clearing straight away drops anything the new system would otherwise start with before
         // its modules are configured.
-        ps.Stop(true, UnityEngine.ParticleSystemStopBehavior.StopEmittingAndClear);
+        ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         var main = ps.main;
         main.playOnAwake = false;
         main.loop = false;

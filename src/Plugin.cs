@@ -22,7 +22,7 @@ namespace Dalek
 
         // Debug: host only. Spawn puts him your way (or brings him back if he exists);
         // despawn makes him leave like a monster does.
-        internal static ConfigEntry<Key> SpawnKey, ClearKey;
+        internal static ConfigEntry<Key> SpawnKey, DespawnKey;
         internal static ConfigEntry<bool> Verbose;
 
         // Spawning
@@ -60,7 +60,7 @@ namespace Dalek
             // saved value back to its default.
             SpawnKey = Config.Bind("Debug", "SpawnKey", Key.None,
                 "Host only: spawn a Dalek SpawnMin to SpawnMax metres' walk from you, or bring the existing one there. None to disable (e.g. F9).");
-            ClearKey = Config.Bind("Debug", "DespawnKey", Key.None,
+            DespawnKey = Config.Bind("Debug", "DespawnKey", Key.None,
                 "Host only: despawn him. He comes back later, as monsters do. None to disable (e.g. F7).");
             Verbose = Config.Bind("Debug", "VerboseLogging", false,
                 "Log what he's doing (spawns, targets, shots) and whether each level picked him.");

@@ -88,13 +88,13 @@ internal static class Sfx
                 continue;
             }
             AudioClip clip = DownloadHandlerAudioClip.GetContent(request);
-            string base_ = Path.GetFileNameWithoutExtension(resource);
-            clip.name = "Dalek " + base_;
-            int split = base_.LastIndexOf('_');
+            string stem = Path.GetFileNameWithoutExtension(resource);
+            clip.name = "Dalek " + stem;
+            int split = stem.LastIndexOf('_');
             // Only a numeric tail after the last underscore is dropped: "gun_fire_short_3" joins
             // "gun_fire_short", and "gun_fire_short" keeps its own name. An underscore at position
             // 0 keeps the whole name.
-            string key = split > 0 && int.TryParse(base_[(split + 1)..], out _) ? base_[..split] : base_;
+            string key = split > 0 && int.TryParse(stem[(split + 1)..], out _) ? stem[..split] : stem;
             if (!sets.TryGetValue(key, out List<AudioClip>? set))
             {
                 sets[key] = set = [];

@@ -136,7 +136,7 @@ internal static class Shell
         health.health = Mathf.Max(1, Plugin.Health.Value);
         health.meshParent = null;
 
-        EnemyRigidbody body_ = rigidbody.GetComponent<EnemyRigidbody>();
+        EnemyRigidbody enemyBody = rigidbody.GetComponent<EnemyRigidbody>();
         // A missing Robe leaves both null, and the copies below are skipped.
         Enemy? borrowedEnemy = robe ? robe.GetComponentInChildren<Enemy>(true) : null;
         EnemyRigidbody? borrowedBody = robe ? robe.GetComponentInChildren<EnemyRigidbody>(true) : null;
@@ -146,16 +146,16 @@ internal static class Shell
         }
         if (borrowedBody)
         {
-            body_.grabForceNeeded = borrowedBody.grabForceNeeded;
+            enemyBody.grabForceNeeded = borrowedBody.grabForceNeeded;
             rigidbody.GetComponent<Rigidbody>().mass = borrowedBody.GetComponent<Rigidbody>().mass;
         }
         // Speed is doubled with a floor of 4: 1.5 gives 4 and 3 gives 6. Idle and chase share one
         // value.
-        body_.positionSpeedIdle = body_.positionSpeedChase = Mathf.Max(4f, Plugin.Speed.Value * 2f);
-        body_.rotationSpeedIdle = body_.rotationSpeedChase = 2f;
+        enemyBody.positionSpeedIdle = enemyBody.positionSpeedChase = Mathf.Max(4f, Plugin.Speed.Value * 2f);
+        enemyBody.rotationSpeedIdle = enemyBody.rotationSpeedChase = 2f;
 
         // Place the follow point, the physics body and the hull's collider and points.
-        float d = Plugin.Scale.Value;
+        float scale = Plugin.Scale.Value;
         // At scale 1 the follow point and the physics body sit 0.995 m above the pivot.
         float down = BodyHeight;
         controller.Find("Follow Parent/Follow").localPosition = new Vector3(0f, down, 0f);
@@ -166,14 +166,14 @@ internal static class Shell
         column.center = Vector3.zero;
         // Axis 1 is Y, so the capsule stands upright, centred on the body, 1.75 m tall at scale 1.
         column.direction = 1;
-        column.height = 1.75f * d;
-        column.radius = Radius * d;
+        column.height = Body.Height * scale;
+        column.radius = Radius * scale;
         // Offsets below are measured from the pivot by cancelling the body's lift. At scale 1, the
         // centre sits 1.12 m above the pivot, which is 0.125 m above the body.
         float up = -down;
-        rigidbody.Find("Center").localPosition = new Vector3(0f, up + 1.12f * d, 0f);
-        rigidbody.Find("Kill Look At").localPosition = new Vector3(0f, up + 1.59f * d, 0.4f * d);
-        rigidbody.Find("Vision Transform").localPosition = new Vector3(0f, up + 1.59f * d, 0.5f * d);
+        rigidbody.Find("Center").localPosition = new Vector3(0f, up + 1.12f * scale, 0f);
+        rigidbody.Find("Kill Look At").localPosition = new Vector3(0f, up + 1.59f * scale, 0.4f * scale);
+        rigidbody.Find("Vision Transform").localPosition = new Vector3(0f, up + 1.59f * scale, 0.5f * scale);
         rigidbody.Find("Feet Transform").localPosition = new Vector3(0f, up, 0f);
     }
 

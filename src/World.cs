@@ -38,7 +38,7 @@ internal sealed class World : MonoBehaviour
         {
             Spawn();
         }
-        if (Pressed(Plugin.ClearKey.Value))
+        if (Pressed(Plugin.DespawnKey.Value))
         {
             Brain.DebugDespawn();
         }
