@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Dalek.Tests;
 
-/// <summary>Jobs 7, 8 and 9: spotting, bursts, beams and shocks, and the rules beneath them.</summary>
+/// <summary>Spotting, bursts, beams and shocks, and the rules beneath them.</summary>
 public sealed class CombatTests
 {
     // MinLevel 99 keeps the director from spawning a second Dalek beside the one a test spawns.
@@ -34,7 +34,7 @@ public sealed class CombatTests
     }
 
     [Fact]
-    public void Job7_AStandingPlayerInView_IsSpottedAndLockedOn()
+    public void AStandingPlayerInView_IsSpottedAndLockedOn()
     {
         using var host = Fight("", new Vector3(0f, 0f, 6f), out _, out Brain brain);
         GameHost.Run(0.9f);
@@ -47,7 +47,7 @@ public sealed class CombatTests
     }
 
     [Fact]
-    public void Job8_ABurstHurtsByDamagePerShotPerBolt_AndADownedPlayerIsLetGo()
+    public void ABurstHurtsByDamagePerShotPerBolt_AndADownedPlayerIsLetGo()
     {
         using var host = Fight("[Beam]\nChance = 0\n[Gun]\nDamagePerShot = 15\nShotsPerBurst = 3\nShotInterval = 0.3\nBurstCooldown = 2\n", new Vector3(1f, 0f, 6f), out PlayerAvatar ann, out Brain brain);
         var changes = Watch(ann, 15f);
@@ -66,7 +66,7 @@ public sealed class CombatTests
     }
 
     [Fact]
-    public void Job9_ABeamHurtsOnce_KnocksThePlayerOverAndShocksForShockSeconds()
+    public void ABeamHurtsOnce_KnocksThePlayerOverAndShocksForShockSeconds()
     {
         using var host = Fight("[Beam]\nChance = 1\nShockSeconds = 1\n[Gun]\nBurstCooldown = 30\n", new Vector3(0f, 0f, 5f), out PlayerAvatar ann, out Brain brain);
         // A stun during the first charge cuts it off, and the muzzle flash and its lamp with it.

@@ -38,7 +38,7 @@ internal static class Levels
 public sealed class LevelTests
 {
     [Fact]
-    public void Job2_AGeneratedLevelSpawnsHimNaturally_AndHeComesBackAfterADespawn()
+    public void AGeneratedLevelSpawnsHimNaturally_AndHeComesBackAfterADespawn()
     {
         using var host = Levels.Start(idle: 5f);
         Assert.Equal(1, host.Lines(": spawned naturally"));
@@ -55,7 +55,7 @@ public sealed class LevelTests
     }
 
     [Fact]
-    public void Job3_SpawnKey_BringsHimSpawnMinToMaxWalkFromYou_OnlyForTheHostAndNotWithNone()
+    public void SpawnKey_BringsHimSpawnMinToMaxWalkFromYou_OnlyForTheHostAndNotWithNone()
     {
         using var host = Levels.Start("[Spawning]\nMinRuns = 1\n");    // no natural spawn
         Levels.Press(Key.F9);                                         // the key is None
@@ -84,7 +84,7 @@ public sealed class LevelTests
     }
 
     [Fact]
-    public void Job4_DespawnKey_SendsHimAway_AndHeComesBackLater()
+    public void DespawnKey_SendsHimAway_AndHeComesBackLater()
     {
         using var host = Levels.Start("DespawnKey = F7\n");
         EnemyDirector.instance.despawnedTime = 3f;
@@ -96,7 +96,7 @@ public sealed class LevelTests
     }
 
     [Fact]
-    public void Job5_Patrol_PausesThenWandersAtTwoThirdsSpeed_AndDriftsTowardYourArea()
+    public void Patrol_PausesThenWandersAtTwoThirdsSpeed_AndDriftsTowardYourArea()
     {
         using var host = Levels.Start(idle: 3f);
         EnemyNavMeshAgent agent = Levels.Enemy.NavMeshAgent;

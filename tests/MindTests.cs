@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Dalek.Tests;
 
-/// <summary>Jobs 6 and 10-13: what he does about a noise, a lost target, an order to leave, a stun and his death.</summary>
+/// <summary>What he does about a noise, a lost target, an order to leave, a stun and his death.</summary>
 public sealed class MindTests
 {
     // A spot on the floor this far from him, toward the middle of the level.
@@ -15,7 +15,7 @@ public sealed class MindTests
     }
 
     [Fact]
-    public void Job6_ANoiseSendsHimThere_AndItIsForgottenOnArrival()
+    public void ANoiseSendsHimThere_AndItIsForgottenOnArrival()
     {
         using var host = Levels.Start();
         var ears = Levels.Enemy.GetComponent<EnemyStateInvestigate>();
@@ -34,7 +34,7 @@ public sealed class MindTests
     }
 
     [Fact]
-    public void Job10_OutOfSightHeGoesWhereHeLastSawThem_AndGivesUpAfterSearchSeconds()
+    public void OutOfSightHeGoesWhereHeLastSawThem_AndGivesUpAfterSearchSeconds()
     {
         using var host = Levels.Start(idle: 2f);
         Plugin.SearchSeconds.Value = 5f;
@@ -56,7 +56,7 @@ public sealed class MindTests
     }
 
     [Fact]
-    public void Job11_OrderedOutHeLeavesAtFullSpeed_AndHurtHeTurnsBack()
+    public void OrderedOutHeLeavesAtFullSpeed_AndHurtHeTurnsBack()
     {
         using var host = Levels.Start();
         Enemy enemy = Levels.Enemy;
@@ -75,7 +75,7 @@ public sealed class MindTests
     }
 
     [Fact]
-    public void Job12_AStunStopsHimWhereHeIs_SaysStunnedOnce_ThenHeGoesOn()
+    public void AStunStopsHimWhereHeIs_SaysStunnedOnce_ThenHeGoesOn()
     {
         using var host = Levels.Start();
         Transform him = Levels.Enemy.transform;
@@ -91,7 +91,7 @@ public sealed class MindTests
     }
 
     [Fact]
-    public void Job13_AtZeroHealthHeDies_WithParticlesAndShake_AndOnlyTheHostDespawnsHim()
+    public void AtZeroHealthHeDies_WithParticlesAndShake_AndOnlyTheHostDespawnsHim()
     {
         using var host = Levels.Start();
         EnemyParent dalek = Levels.Dalek;
